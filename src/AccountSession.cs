@@ -26,6 +26,10 @@ namespace Pelnozo.Studio
         private readonly AccountTransport transport;
         private readonly Action<Uri> openBrowser;
         public HttpClient Http { get; private set; }
+        public AccountSession() : this(new HttpClientHandler { UseCookies = false },
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Pelnozo", "Studio", "session.dat"), OpenInBrowser)
+        {
+        }
         internal AccountSession(HttpMessageHandler network, string path, Action<Uri> openBrowser)
         {
             transport = new AccountTransport(network, path);
