@@ -26,9 +26,9 @@ namespace Pelnozo.Studio {
         public static Brief Load(string path) {
             string text = File.ReadAllText(path);
             if (text.StartsWith("{", StringComparison.Ordinal)) {
+                // Whatever the serializer refuses (bad JSON, a value of the wrong type) is no brief.
                 try { return new JavaScriptSerializer().Deserialize<Brief>(text); }
-                catch (ArgumentException) { throw NotBrief(); }
-                catch (InvalidOperationException) { throw NotBrief(); }
+                catch (Exception) { throw NotBrief(); }
             }
             var values = new string[Headers.Length];
             var reader = new StringReader(text);
