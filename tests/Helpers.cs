@@ -21,12 +21,14 @@ namespace Pelnozo.Studio.Tests {
         readonly PortalStub portal;
         public string Email, Code, WrongHost;
         public readonly List<string> Replies = new List<string>();
+        /// <summary>The Google visit, which ends once the callback has answered it.</summary>
+        public Task Visit = Task.FromResult(0);
         public Browser(PortalStub portal, string email) { this.portal = portal; Email = email; }
 
         public void Open(Uri uri) {
             if (uri.PathAndQuery == "/signin?method=email&client=windows") { Code = portal.IssueCode(Email); return; }
             // The callback is read only after this returns, so the visit runs beside it.
-            Task.Run(async () => {
+            Visit = Task.Run(async () => {
                 using (var client = new HttpClient(portal, false))
                 using (var redirect = await client.GetAsync(uri)) {
                     var location = redirect.Headers.Location;
@@ -35,7 +37,7 @@ namespace Pelnozo.Studio.Tests {
                 }
             });
         }
-        /// <summary>Sends one GET to the loopback callback and gives the reply's status line.</summary>
+        /// <summary>Sends one request to the loopback callback and gives the reply's status line.</summary>
         public static string Callback(int port, string target, string host, string method = "GET") {
             using (var client = new TcpClient("127.0.0.1", port)) {
                 var stream = client.GetStream();

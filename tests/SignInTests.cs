@@ -33,6 +33,7 @@ namespace Pelnozo.Studio.Tests {
             using (var session = new AccountSession(portal, SessionFile, browser.Open))
             using (var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20))) {
                 await session.GoogleAsync(timeout.Token);
+                await browser.Visit;
                 Assert.Equal(new[] { "HTTP/1.1 400 Bad Request", "HTTP/1.1 200 OK" }, browser.Replies);
                 Assert.True(await session.RestoreAsync());
             }
