@@ -72,8 +72,7 @@ namespace Pelnozo.Studio.Tests {
             string path = request.RequestUri.AbsolutePath, token = Token(request);
             bool post = request.Method == HttpMethod.Post;
             Session session;
-            if (token != null && sessions.TryGetValue(token, out session) && session.Expires <= DateTime.UtcNow) sessions.Remove(token);
-            string user = token != null && sessions.TryGetValue(token, out session) ? session.Email : null;
+            string user = token != null && sessions.TryGetValue(token, out session) && session.Expires > DateTime.UtcNow ? session.Email : null;
             if (path == "/api/auth/google/status") return Reply(new { emailEnabled = EmailEnabled });
             if (path == "/api/auth/verify" && post) {
                 string email = Field(body, "email"), code;
