@@ -639,13 +639,18 @@ namespace Pelnozo.Studio {
             var portal = error as PortalException;
             // Unauthorized returns to sign-in and clears all local state.
             if (portal != null && portal.Status == HttpStatusCode.Unauthorized) { ShowAccount(); return; }
-            // Forbidden or NotFound means access to this organisation or project was lost. Its
-            // drafts and pending message ids are discarded and the default workspace is reopened.
+            // Forbidden or NotFound means access to this organisation or project was lost. Only its
+            // drafts and pending message ids are discarded (the project's on the project page, the
+            // organisation's on the dashboard) and the default workspace is reopened.
             if ((page == "project" || page == "home") && orgId != null && portal != null &&
                 (portal.Status == HttpStatusCode.Forbidden || portal.Status == HttpStatusCode.NotFound)) {
                 Get<TextBox>("MessageInput").Clear();
                 Get<StackPanel>("Thread").Children.Clear();
-                drafts.Clear(); pendingMessages.Clear(); pendingBodies.Clear();
+                string lost = orgId + "/" + (page == "project" ? projectId : "");
+                foreach (var key in drafts.Keys.Union(pendingMessages.Keys).ToList())
+                    if (page == "project" ? key == lost : key.StartsWith(lost, StringComparison.Ordinal)) {
+                        drafts.Remove(key); pendingMessages.Remove(key); pendingBodies.Remove(key);
+                    }
                 await OpenDashboardAsync(null); return;
             }
             Notice(error is HttpRequestException || error is TaskCanceledException
