@@ -35,6 +35,8 @@ namespace Pelnozo.Studio.Tests {
                 var created = await api.CreateAsync("labs", "Site", "website", "A new site for the shop.", null, "create-1");
                 await api.MessageAsync("labs", created.id, "First", "message-1");
                 await api.MessageAsync("labs", created.id, "Second", "message-2");
+                // A resend with the same id, as after a failed send, is stored once.
+                await api.MessageAsync("labs", created.id, "Second", "message-2");
                 var detail = await api.ProjectAsync("labs", created.id);
                 Assert.Equal("A new site for the shop.", detail.project.brief);
                 Assert.Equal("Site", detail.product.name);
@@ -57,17 +59,6 @@ namespace Pelnozo.Studio.Tests {
                 var dash = await api.DashboardAsync("studio");
                 Assert.Equal(new[] { "Teaser", "Launch film" }, dash.projects.Select(p => p.name));
                 Assert.Single(dash.products);
-            }
-        }
-
-        [Fact]
-        public async Task MessageSentTwiceIsStoredOnce() {
-            using (var session = await SignIn(portal, "ana@example.com", SessionFile)) {
-                var api = new PortalApi(session.Http);
-                var created = await api.CreateAsync("studio", "Site", "website", "A new site for the shop.", null, "create-1");
-                await api.MessageAsync("studio", created.id, "Hello", "message-1");
-                await api.MessageAsync("studio", created.id, "Hello", "message-1");
-                Assert.Equal("Hello", (await api.ProjectAsync("studio", created.id)).messages.Single().body);
             }
         }
     }
