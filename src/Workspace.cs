@@ -212,17 +212,17 @@ namespace Pelnozo.Studio {
             // The bump discards in-flight loads before sign-out. Network failures are ignored, and
             // the account view is always shown unless the window closed.
             generation++;
-            lockControls(true);
+            LockControls(true);
             try { await session.SignOutAsync(); }
             catch (HttpRequestException) {} catch (TaskCanceledException) {} catch (InvalidOperationException) {}
-            finally { if (!closed) { lockControls(false); ShowAccount(); } }
+            finally { if (!closed) { LockControls(false); ShowAccount(); } }
         }
 
         /// <summary>
         /// The writing flag also gates navigation, refresh, polling and the selection handlers, so
         /// no other request starts while a submit, send or sign-out is in flight.
         /// </summary>
-        void lockControls(bool locked) {
+        void LockControls(bool locked) {
             writing = locked;
             foreach (var name in new [] { "OrgPicker", "ProjectList", "NewButton", "HomeButton", "AccountSignOut",
                 "RefreshButton", "CreatePage", "MessageInput", "SendMessage", "HomeProjects" })
@@ -565,14 +565,14 @@ namespace Pelnozo.Studio {
                 return;
             }
             int token = ++generation;
-            lockControls(true);
+            LockControls(true);
             Notice("Submitting project…");
             ClientProject created = null;
             try {
                 created = await api.CreateAsync(orgId, name, discipline.id, brief,
                     Get<ComboBox>("Product").SelectedItem as WorkspaceOption, createId);
             } catch (Exception error) { Problem(error, token); }
-            finally { if (!closed) lockControls(false); }
+            finally { if (!closed) LockControls(false); }
             // Controls are already unlocked at this point. A failed create leaves created null and
             // keeps createId for the retry.
             if (!Current(token) || created == null) return;
@@ -615,14 +615,14 @@ namespace Pelnozo.Studio {
                 pendingBodies[key] = body;
             }
             int token = ++generation;
-            lockControls(true);
+            LockControls(true);
             Notice("Sending message…");
             bool saved = false;
             try {
                 await api.MessageAsync(orgId, projectId, body, messageId);
                 saved = true;
             } catch (Exception error) { Problem(error, token); }
-            finally { if (!closed) lockControls(false); }
+            finally { if (!closed) LockControls(false); }
             if (!Current(token) || !saved) return;
             Get<TextBox>("MessageInput").Clear(); drafts.Remove(key);
             // The pending id and body are dropped only after the server accepted the message. A
