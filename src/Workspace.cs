@@ -351,8 +351,8 @@ namespace Pelnozo.Studio {
                 target.Children.Add(card);
             }
         }
-        static System.Windows.Media.Brush Brush(string color) {
-            return (System.Windows.Media.Brush)new System.Windows.Media.BrushConverter().ConvertFromString(color);
+        static Brush Brush(string color) {
+            return (Brush)new BrushConverter().ConvertFromString(color);
         }
         static TextBlock Label(string value, double size, bool bold = false) {
             return new TextBlock { Text = value ?? "", TextWrapping = TextWrapping.Wrap, FontSize = size,
